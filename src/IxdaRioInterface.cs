@@ -632,3 +632,67 @@ public struct CAN_EMCYMSG
       int unused;
 
 }
+
+[DebugInfoInPDB]
+[MiscellaneousBits(65)]
+[StructLayout(LayoutKind.Sequential, Size = 1)]
+[NativeCppClass]
+ struct ApiEvents
+{
+}
+
+/// <summary>
+/// The native module's global functions: allocation, ApiEvents' constructor, and the loader
+/// calls, here through libdl.
+/// </summary>
+static unsafe class NativeModule
+{
+    [DllImport("libdl.so.2")]
+    static extern void* dlopen(string fileName, int flags);
+
+    [DllImport("libdl.so.2")]
+    static extern void* dlsym(void* handle, string symbol);
+
+    [DllImport("libdl.so.2")]
+    static extern int dlclose(void* handle);
+
+    [DllImport("libdl.so.2")]
+    static extern IntPtr dlerror();
+
+    const int RTLD_NOW = 2;
+
+    public static void* New(ulong size)
+    {
+        return Marshal.AllocHGlobal((IntPtr)(long)size).ToPointer();
+    }
+
+    public static void Delete(void* pointer)
+    {
+        Marshal.FreeHGlobal((IntPtr)pointer);
+    }
+
+    public static ApiEvents* ConstructApiEvents(ApiEvents* events)
+    {
+        return events;
+    }
+
+    public static HINSTANCE__* LoadLibrary(string fileName)
+    {
+        return (HINSTANCE__*)dlopen(fileName, RTLD_NOW);
+    }
+
+    public static void* GetProcAddress(HINSTANCE__* module, string procName)
+    {
+        return dlsym(module, procName);
+    }
+
+    public static int FreeLibrary(HINSTANCE__* module)
+    {
+        return dlclose(module);
+    }
+
+    public static string GetLastError()
+    {
+        return Marshal.PtrToStringAnsi(dlerror());
+    }
+}
