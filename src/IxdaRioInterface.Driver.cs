@@ -140,8 +140,7 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
                 {
                     CAN_SDORESULT result;
                     int num;
-                    timer.Reset();
-                    timer.Start();
+                    timer.Restart();
                     fixed (byte* buffer = data)
                     {
                         num = write ? IxdaRioInterface.lpfsdowrite(nodeId, index, subIndex, buffer, size, &result) : IxdaRioInterface.lpfsdoread(nodeId, index, subIndex, buffer, size, &result);
