@@ -88,11 +88,16 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         }
 
         /// <summary>
-        /// Managed dispose path. It closes the wait handles and then releases native state. The
-        /// receive threads are never stopped, and they keep calling WaitOne on the closed events.
+        /// Managed dispose path. It stops the receive threads, waiting for a running callback to
+        /// return, closes the wait handles and then releases native state.
         /// </summary>
         private void DisposeAll()
         {
+            this.stopReceiveThreads = true;
+            this.pdoManualEvent.Set();
+            this.emcyManualEvent.Set();
+            this.pdoReceiveThread.Join();
+            this.emcyReceiveThread.Join();
             this.pdoManualEvent.Close();
             this.pdoManualEvent = null;
             this.emcyManualEvent.Close();
@@ -139,14 +144,14 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         }
 
         /// <summary>
-        /// Runs for the life of the process: the loop never exits, and the thread is a background
+        /// Runs until Dispose stops the loop, and the thread is a background
         /// thread, so it never keeps the process alive. Callbacks run on this thread, not on the
         /// native caller's thread, so a slow pdoReceived handler delays later PDOs but never blocks
         /// the native library.
         /// </summary>
         private void PdoReceiveEventHandler()
         {
-            while (true)
+            while (!this.stopReceiveThreads)
             {
                 this.pdoManualEvent.WaitOne();
                 // The queue is drained completely before any reset, so a single Set delivers every
@@ -179,11 +184,11 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
 
         /// <summary>
         /// Mirrors PdoReceiveEventHandler for emergency messages: same drain-then-reset under
-        /// emcySyncObject, same background thread that never ends.
+        /// emcySyncObject, same background thread that Dispose stops.
         /// </summary>
         private void EmergencyReceiveEventHandler()
         {
-            while (true)
+            while (!this.stopReceiveThreads)
             {
                 this.emcyManualEvent.WaitOne();
                 if (this.syncEmcyQueue.Count > 0)
@@ -309,6 +314,10 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
+            if (this.isDisposed)
+            {
+                return;
+            }
             if (disposing)
             {
                 this.DisposeAll();
@@ -553,6 +562,8 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         private object emcySyncObject;
 
         private Thread emcyReceiveThread;
+
+        private volatile bool stopReceiveThreads;
 
         private Stopwatch sdoWriteTimer;
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // The tests share the driver's static state (the stand-in's one bridge): run them one at a time.
@@ -166,6 +167,22 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop.Tests
                 Assert.Equal(0x8130, emergency.ErrorCode);
                 Assert.Equal(0x11, emergency.ErrorRegister);
             }
+        }
+
+        [Fact]
+        public void DisposeStopsTheReceiveThreads()
+        {
+            ManualResetEventSlim entered = new ManualResetEventSlim();
+            ManualResetEventSlim release = new ManualResetEventSlim();
+            IxdaRioInterface ixdaRio = Bridge.Connect();
+            ixdaRio.RegisterEvents(pdo => { entered.Set(); release.Wait(); }, null);
+            Assert.Equal(0, Bridge.Bus_SendPDO(1, 0x181, new byte[] { 1 }, 1));
+            Assert.True(entered.Wait(5000));
+            Task disposing = Task.Run(() => ixdaRio.Dispose());
+            // The callback still runs, so Dispose waits for the thread before closing its event.
+            Assert.False(disposing.Wait(200));
+            release.Set();
+            Assert.True(disposing.Wait(5000));
         }
     }
 
