@@ -65,10 +65,10 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
             {
                 this.dllVersion = FileVersionInfo.GetVersionInfo(Path.GetFullPath(fileName));
             }
-            int num = IxdaRioInterface.lpfregisterevents(Marshal.GetFunctionPointerForDelegate(this.apiPdoReceived), Marshal.GetFunctionPointerForDelegate(this.apiEmcyReceived));
-            if (num < 0)
+            int retVal = IxdaRioInterface.lpfregisterevents(Marshal.GetFunctionPointerForDelegate(this.apiPdoReceived), Marshal.GetFunctionPointerForDelegate(this.apiEmcyReceived));
+            if (retVal < 0)
             {
-                throw NewIxdaRioException("CAN_RegisterEvents", num);
+                throw NewIxdaRioException("CAN_RegisterEvents", retVal);
             }
             this.isLoaded = true;
         }
@@ -97,10 +97,10 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
             {
                 throw this.NewInvalidDllHandleInvalidOpException("Connect");
             }
-            int num = IxdaRioInterface.lpfconnect(address.Address, reuseConnection ? 1 : 0);
-            if (num < 0)
+            int retVal = IxdaRioInterface.lpfconnect(address.Address, reuseConnection ? 1 : 0);
+            if (retVal < 0)
             {
-                throw NewIxdaRioException("CAN_Connect", num);
+                throw NewIxdaRioException("CAN_Connect", retVal);
             }
             this.isConnected = true;
             this.reusingConnection = reuseConnection;
@@ -139,16 +139,16 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
                 try
                 {
                     CAN_SDORESULT result;
-                    int num;
+                    int retVal;
                     timer.Restart();
                     fixed (byte* buffer = data)
                     {
-                        num = write ? IxdaRioInterface.lpfsdowrite(nodeId, index, subIndex, buffer, size, &result) : IxdaRioInterface.lpfsdoread(nodeId, index, subIndex, buffer, size, &result);
+                        retVal = write ? IxdaRioInterface.lpfsdowrite(nodeId, index, subIndex, buffer, size, &result) : IxdaRioInterface.lpfsdoread(nodeId, index, subIndex, buffer, size, &result);
                     }
                     timer.Stop();
-                    if (num < 0)
+                    if (retVal < 0)
                     {
-                        throw NewIxdaRioException(function, num);
+                        throw NewIxdaRioException(function, retVal);
                     }
                     // wResultCode, dwAbortCode and dwSize, in that order.
                     int* resultFields = (int*)&result;
@@ -176,10 +176,10 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         private void ApiPdoReceiveEvent(int pdoNum, int overRun)
         {
             CAN_PDO pdo;
-            int num = IxdaRioInterface.lpfgetpdo(pdoNum, &pdo);
-            if (num < 0)
+            int retVal = IxdaRioInterface.lpfgetpdo(pdoNum, &pdo);
+            if (retVal < 0)
             {
-                throw NewIxdaRioException("CAN_GetPDO", num);
+                throw NewIxdaRioException("CAN_GetPDO", retVal);
             }
             IxdaRioPdo ixdaRioPdo = new IxdaRioPdo(pdoNum, &pdo, overRun != 0);
             Monitor.Enter(this.pdoSyncObject);

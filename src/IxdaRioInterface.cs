@@ -31,34 +31,34 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
             // constructed instance receives PDO and emergency notifications. GetClass returns the
             // same instance.
             IxdaRioInterface.ixdaRioInstance = this;
-            ApiEvents* events1 = null;
+            ApiEvents* events = null;
             // Allocates one byte natively and constructs ApiEvents in place. If construction
-            // throws, flag1 stays false and the finally frees the raw block so it does not leak.
+            // throws, constructed stays false and the finally frees the raw block so it does not leak.
             // If allocation returns null, apiEvents stays null, and both dispose paths skip the
             // delete.
-            ApiEvents* events2 = (ApiEvents*)NativeModule.New(1UL);
-            bool flag1 = false;
+            ApiEvents* block = (ApiEvents*)NativeModule.New(1UL);
+            bool constructed = false;
             try
             {
-                if (events2 != null)
+                if (block != null)
                 {
-                    events1 = NativeModule.ConstructApiEvents(events2);
-                    flag1 = true;
+                    events = NativeModule.ConstructApiEvents(block);
+                    constructed = true;
                 }
                 else
                 {
-                    events1 = null;
-                    flag1 = true;
+                    events = null;
+                    constructed = true;
                 }
             }
             finally
             {
-                if (!flag1)
+                if (!constructed)
                 {
-                    NativeModule.Delete(events2);
+                    NativeModule.Delete(block);
                 }
             }
-            this.apiEvents = events1;
+            this.apiEvents = events;
             // The delegates are kept in fields so they stay reachable for as long as native code
             // may call through them. A collected delegate would leave the native side calling a
             // dangling thunk.
@@ -339,24 +339,24 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
             if (log.IsErrorEnabled)
             {
                 string message;
-                IxdaRioInteropException exception1 = exception as IxdaRioInteropException;
-                IxdaRioInteropSdoException exception2 = exception as IxdaRioInteropSdoException;
-                if (exception1 != null)
+                IxdaRioInteropException interopException = exception as IxdaRioInteropException;
+                IxdaRioInteropSdoException sdoException = exception as IxdaRioInteropSdoException;
+                if (interopException != null)
                 {
                     Object[] objArray1 = new Object[5];
                     objArray1[0] = exception.Message;
-                    objArray1[1] = exception1.ErrorCode;
+                    objArray1[1] = interopException.ErrorCode;
                     objArray1[2] = Environment.NewLine;
                     objArray1[3] = sdoType;
                     objArray1[4] = retryCount;
                     message = String.Format(CultureInfo.InvariantCulture, "{0}, error code {1}{2}Retrying sdo {3}, retry count {4}.", objArray1);
                 }
-                else if (exception2 != null)
+                else if (sdoException != null)
                 {
                     Object[] objArray2 = new Object[6];
                     objArray2[0] = exception.Message;
-                    objArray2[1] = exception2.Result.ResultCode;
-                    objArray2[2] = exception2.Result.AbortCode;
+                    objArray2[1] = sdoException.Result.ResultCode;
+                    objArray2[2] = sdoException.Result.AbortCode;
                     objArray2[3] = Environment.NewLine;
                     objArray2[4] = sdoType;
                     objArray2[5] = retryCount;
@@ -443,8 +443,8 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         {
             byte[] buffer;
             string str = string.Empty;
-            int num = 0;
-            float num2 = 0f;
+            int intValue = 0;
+            float floatValue = 0f;
             if (size <= 3)
             {
                 buffer = new byte[4];
@@ -459,10 +459,10 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
                     buffer[index] = 0;
                     index++;
                 }
-                num = BitConverter.ToInt32(buffer, 0);
+                intValue = BitConverter.ToInt32(buffer, 0);
                 // The "X" format of a negative Int32 prints its two's-complement hex, so the text
                 // matches the raw bytes.
-                str = String.Format(" - (UInt32):{0}", num.ToString("X"));
+                str = String.Format(" - (UInt32):{0}", intValue.ToString("X"));
             }
             else if (size == 4)
             {
@@ -471,9 +471,9 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
                 {
                     buffer[index] = data[index];
                 }
-                num = BitConverter.ToInt32(buffer, 0);
-                num2 = BitConverter.ToSingle(buffer, 0);
-                str = String.Format(" - (UInt32):{0}, (float32):{1}", num.ToString("X"), num2);
+                intValue = BitConverter.ToInt32(buffer, 0);
+                floatValue = BitConverter.ToSingle(buffer, 0);
+                str = String.Format(" - (UInt32):{0}, (float32):{1}", intValue.ToString("X"), floatValue);
             }
             return str;
         }
