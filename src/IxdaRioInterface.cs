@@ -103,10 +103,9 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
             this.emcyManualEvent.Close();
             this.emcyManualEvent = null;
             this.Free();
-            ApiEvents* events1 = this.apiEvents;
-            if (events1 != null)
+            if (this.apiEvents != null)
             {
-                NativeModule.Delete(events1);
+                NativeModule.Delete(this.apiEvents);
             }
             this.isDisposed = true;
         }
@@ -118,10 +117,9 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
         private void DisposeNative()
         {
             this.Free();
-            ApiEvents* events1 = this.apiEvents;
-            if (events1 != null)
+            if (this.apiEvents != null)
             {
-                NativeModule.Delete(events1);
+                NativeModule.Delete(this.apiEvents);
             }
             this.isDisposed = true;
         }
@@ -343,33 +341,15 @@ namespace Ellalin.Metrology.Can.IxdaRio.Interop
                 IxdaRioInteropSdoException sdoException = exception as IxdaRioInteropSdoException;
                 if (interopException != null)
                 {
-                    Object[] objArray1 = new Object[5];
-                    objArray1[0] = exception.Message;
-                    objArray1[1] = interopException.ErrorCode;
-                    objArray1[2] = Environment.NewLine;
-                    objArray1[3] = sdoType;
-                    objArray1[4] = retryCount;
-                    message = String.Format(CultureInfo.InvariantCulture, "{0}, error code {1}{2}Retrying sdo {3}, retry count {4}.", objArray1);
+                    message = String.Format(CultureInfo.InvariantCulture, "{0}, error code {1}{2}Retrying sdo {3}, retry count {4}.", exception.Message, interopException.ErrorCode, Environment.NewLine, sdoType, retryCount);
                 }
                 else if (sdoException != null)
                 {
-                    Object[] objArray2 = new Object[6];
-                    objArray2[0] = exception.Message;
-                    objArray2[1] = sdoException.Result.ResultCode;
-                    objArray2[2] = sdoException.Result.AbortCode;
-                    objArray2[3] = Environment.NewLine;
-                    objArray2[4] = sdoType;
-                    objArray2[5] = retryCount;
-                    message = String.Format(CultureInfo.InvariantCulture, "{0}, ResultCode:{1}, AbortCode:{2}, {3}Retrying sdo {4}, retry count {5}.", objArray2);
+                    message = String.Format(CultureInfo.InvariantCulture, "{0}, ResultCode:{1}, AbortCode:{2}, {3}Retrying sdo {4}, retry count {5}.", exception.Message, sdoException.Result.ResultCode, sdoException.Result.AbortCode, Environment.NewLine, sdoType, retryCount);
                 }
                 else
                 {
-                    Object[] objArray3 = new Object[4];
-                    objArray3[0] = exception.Message;
-                    objArray3[1] = Environment.NewLine;
-                    objArray3[2] = sdoType;
-                    objArray3[3] = retryCount;
-                    message = String.Format(CultureInfo.InvariantCulture, "{0}{1}Retrying sdo {2}, retry count {3}.", objArray3);
+                    message = String.Format(CultureInfo.InvariantCulture, "{0}{1}Retrying sdo {2}, retry count {3}.", exception.Message, Environment.NewLine, sdoType, retryCount);
                 }
                 log.Error(message);
             }
